@@ -909,6 +909,17 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
         colorOverLifetime.color = gradient;
     }
 
+    /// <summary>
+    /// Makes the particle material in the given field the first time, in that colour, and keeps it
+    /// after that.
+    /// </summary>
+    private static void GetOrCreateParticleMaterial(ref Material material, Color color)
+    {
+        if (material != null) return;
+        material = new Material(Shader.Find("Sprites/Default"));
+        material.color = color;
+    }
+
     public static void OnPlayerDeath()
     {
         lastRecreatedScene = null;
@@ -1345,7 +1356,7 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
         { "Room_Diving_Bell",      "Deep Docks" },
         { "Room_Forge",            "Deep Docks" },
         { "Room_Huntress",         "Putrified Ducts" },
-        { "Room_Pinstress",        "Blasted Step" },
+        { "Room_Pinstress",        "Blasted Steps" },
         { "Room_Witch",            "Shellwood" },
 
         { "Shellgrave",            "Shellwood" },
