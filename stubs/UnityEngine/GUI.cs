@@ -51,7 +51,7 @@ namespace UnityEngine
     public class GUISkin : Object
     {
         public GUIStyle window = new GUIStyle { name = "window" }, box = new GUIStyle { name = "box" }, label = new GUIStyle { name = "label" },
-            button = new GUIStyle { name = "button" }, textField = new GUIStyle { name = "textfield" }, scrollView = new GUIStyle { name = "scrollview" },
+            button = new GUIStyle { name = "button" }, scrollView = new GUIStyle { name = "scrollview" },
             verticalScrollbar = new GUIStyle { name = "verticalscrollbar" }, verticalScrollbarThumb = new GUIStyle { name = "verticalscrollbarthumb" };
         public GUIStyle[] customStyles = new GUIStyle[0];
 
@@ -62,7 +62,7 @@ namespace UnityEngine
         {
             name = name, hideFlags = hideFlags,
             window = new GUIStyle(window), box = new GUIStyle(box), label = new GUIStyle(label), button = new GUIStyle(button),
-            textField = new GUIStyle(textField), scrollView = new GUIStyle(scrollView), verticalScrollbar = new GUIStyle(verticalScrollbar),
+            scrollView = new GUIStyle(scrollView), verticalScrollbar = new GUIStyle(verticalScrollbar),
             verticalScrollbarThumb = new GUIStyle(verticalScrollbarThumb), customStyles = customStyles.Select(s => new GUIStyle(s)).ToArray(),
         };
     }
