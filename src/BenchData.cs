@@ -23,7 +23,7 @@ public class BenchData
     public static string CreateId(string sceneName, float x, float y)
     {
         // Rounds to two decimals, so x=3.14159 gives "3.14" and nearby placements share an ID; the
-        // decimal separator follows the current culture.
-        return $"MOD_BENCH_{sceneName}_{x:F2}_{y:F2}";
+        // decimal separator is always a point, whatever the culture.
+        return FormattableString.Invariant($"MOD_BENCH_{sceneName}_{x:F2}_{y:F2}");
     }
 }

@@ -294,8 +294,8 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
         }
 
         // lastRecreatedScene stops a second sceneLoaded for the same scene from spawning
-        // duplicates. OnPlayerDeath clears it, so a death that reloads the same scene still
-        // rebuilds its benches.
+        // duplicates. OnPlayerDeath and the panic reload clear it, so reloading the same scene
+        // still rebuilds its benches.
         if (BenchPrefabHolder.IsReady && lastRecreatedScene != scene.name)
         {
             lastRecreatedScene = scene.name;
@@ -667,10 +667,12 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
     private GameObject FindClosestModdedBench()
     {
         Vector3 playerPos = HeroController.instance.transform.position;
+        // Only the bench nearest the player counts, so at a game bench this returns null.
         return FindObjectsOfType<RestBench>()
             .Select(bench => bench.gameObject)
-            .Where(go => go.name.StartsWith("MOD_BENCH_"))
             .OrderBy(go => Vector3.Distance(go.transform.position, playerPos))
+            .Take(1)
+            .Where(go => go.name.StartsWith("MOD_BENCH_"))
             .FirstOrDefault();
     }
 
@@ -934,6 +936,8 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
         GameManager gm = GameManager.instance;
         if (gm != null)
         {
+            // Cleared as on a death, so the reloaded scene rebuilds its benches.
+            lastRecreatedScene = null;
             gm.LoadScene(currentSceneName);
         }
         else

@@ -102,6 +102,10 @@ public class BenchTests
         Assert.Empty(Saved());
         Assert.Empty(Pins());
         Assert.True(HeroController.instance.acceptingInput);
+
+        Build("Weave_07", 10, 5);
+        Run("pos 30 12", "hold Z 1.5");
+        Assert.Single(Saved());
     }
 
     [Fact]
@@ -152,7 +156,7 @@ public class BenchTests
     public void PanicKey_HeldThreeSeconds_ReloadsTheScene()
     {
         NewGame();
-        Run("load Bone_East_01");
+        Build("Bone_East_01", 10, 5);
         new GameObject("Marker");
         Run("hold Backspace 2");
         Assert.NotNull(GameObject.Find("Marker"));
@@ -160,6 +164,7 @@ public class BenchTests
         Assert.Contains("PANIC TRIGGERED! Reloading current scene 'Bone_East_01'", Run("hold Backspace 3.5"));
         Assert.Null(GameObject.Find("Marker"));
         Assert.Equal("Bone_East_01", SceneManager.GetActiveScene().name);
+        Assert.NotNull(GameObject.Find(DockBench));
     }
 
     [Fact]
