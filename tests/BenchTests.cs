@@ -11,8 +11,6 @@ using static Play;
 [Collection("Host")]
 public class BenchTests
 {
-    private const string DockBench = "MOD_BENCH_Bone_East_01_10.00_5.00";
-
     [Fact]
     public void Load_WritesItsEightSettings_AndDeathClearsLastRecreatedScene()
     {

@@ -6,7 +6,6 @@ using static Play;
 [Collection("Host")]
 public class ManagerTests
 {
-    private const string DockBench = "MOD_BENCH_Bone_East_01_10.00_5.00";
     private const string CoralBench = "MOD_BENCH_Coral_02_3.00_2.00";
 
     [Fact]

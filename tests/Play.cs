@@ -16,6 +16,9 @@ public class HostCollection { }
 /// </summary>
 internal static class Play
 {
+    // The bench that Build("Bone_East_01", 10, 5) makes.
+    public const string DockBench = "MOD_BENCH_Bone_East_01_10.00_5.00";
+
     private static readonly StringWriter Output = new StringWriter();
     private static bool _started;
 
