@@ -470,7 +470,7 @@ public partial class BuildYourOwnBench : BaseUnityPlugin
         Texture2D tex = new Texture2D(2, 2);
         if (tex.LoadImage(fileData))
         {
-            Sprite newSprite = Sprite.Create(tex, new Rect(0f, 0f, (float)tex.width, (float)tex.height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
+            Sprite newSprite = Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f), pixelsPerUnit);
             newSprite.name = Path.GetFileNameWithoutExtension(filePath);
             return newSprite;
         }
